@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Text;
+using System.Web;
+
+namespace FileUpload
+{
+    public static class CFileUpload
+    {
+        private static IDictionary<Guid, int> requests = new Dictionary<Guid, int>();
+
+        public static void RegisterHandler(HttpRequest request, string path)
+        {
+            Guid reqGuid = Guid.Parse(request.Url.Query.Substring(request.Url.Query.IndexOf("=") + 1));
+            String tempFileName = reqGuid.ToString() + "1";
+            String filePath = path + @"\" + reqGuid.ToString();
+            Directory.CreateDirectory(filePath);
+            String completeFilePath = filePath + @"\" + tempFileName;
+            String headerContent = null;
+            String filename;
+
+            if (requests.ContainsKey(reqGuid))
+                throw new Exception();
+            requests.Add(new KeyValuePair<Guid, int>(reqGuid, 0));
+
+            using (Stream stream = request.GetBufferlessInputStream())
+            {
+                using (FileStream fs = new FileStream(completeFilePath, FileMode.OpenOrCreate))
+                {
+                    long contentLength = Int64.Parse(request.Headers["Content-Length"]);
+                    int n = (int)(contentLength / 65536);
+                    int bufferSize = 65536;
+                    byte[] buffer = new byte[bufferSize];
+                    int index = 0; 
+                    for (int i = 0; i <= n; i++)
+                    {
+                        if (i < n)
+                        {
+                            stream.Read(buffer, 0, bufferSize);
+                            index += bufferSize;
+                        }
+                        else {
+                            buffer = new byte[(int)stream.Length - index];
+                            stream.Read(buffer, 0, buffer.Length); 
+                        }
+                         
+                        int from = 0; 
+                        int to = buffer.Length;
+                        
+                        if (i == 0) {
+                            int contNewLinesHeader = 0;
+                            bool prima = false;
+                            for (int j = 0; j < buffer.Length; j++)
+                            {
+                                if (buffer[j] == 13)
+                                {
+                                    prima = true;
+                                }
+                                else if (prima && buffer[j] == 10)
+                                {
+                                    contNewLinesHeader++;
+                                    if (contNewLinesHeader == 4)
+                                    {
+                                        from = j + 1;
+                                        byte[] headerBuffer = new byte[from];
+                                        Array.Copy(buffer, headerBuffer, from);
+                                        headerContent = Encoding.ASCII.GetString(headerBuffer);
+                                        to = buffer.Length - from;
+                                        break;
+                                    } 
+                                    prima = false;
+                                    
+                                } else {
+                                    prima = false;
+                                }
+                            }
+                        }
+
+                        if ((int)stream.Length - buffer.Length - index <= 49)
+                            to -= 48;
+
+                        fs.Write(buffer, from, to);
+
+                        requests[reqGuid] = (int)((float)((i + 1) * ((float)contentLength / (n + 1)) / contentLength) * 100f);
+                    }
+                    int startFilename = headerContent.IndexOf("filename=\"") + "filename=\"".Length;
+                    int endFilename = headerContent.Substring(startFilename).IndexOf("\"");
+                    filename = Path.GetFileName(headerContent.Substring(startFilename, endFilename));
+                }
+            }
+            File.Move(completeFilePath, completeFilePath.Replace(tempFileName, filename));
+        }
+
+        public static int CheckProgress(Guid id)
+        {
+            if (requests.ContainsKey(id))
+                return requests[id];
+            else
+                return -1;
+        }
+    }
+}
