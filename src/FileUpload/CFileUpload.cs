@@ -19,6 +19,7 @@ namespace FileUpload
             String completeFilePath = filePath + @"\" + tempFileName;
             String headerContent = null;
             String filename;
+            int closingBoundaryLength = ("\r\n--" + request.ContentType.Substring(request.ContentType.IndexOf("boundary=") + "boundary=".Length) + "--\r\n").Length;
 
             if (requests.ContainsKey(reqGuid))
                 throw new Exception();
@@ -77,8 +78,8 @@ namespace FileUpload
                             }
                         }
 
-                        if ((int)stream.Length - buffer.Length - index <= 49)
-                            to -= 48;
+                        if ((int)stream.Length - buffer.Length - i * bufferSize <= 49)
+                            to -= closingBoundaryLength;
 
                         fs.Write(buffer, from, to);
 
