@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Web;
 
@@ -8,7 +9,7 @@ namespace FileUpload
 {
     public static class CFileUpload
     {
-        private static IDictionary<Guid, int> requests = new Dictionary<Guid, int>();
+        private static IDictionary<Guid, int> requests = new ConcurrentDictionary<Guid, int>();
 
         public static void RegisterHandler(HttpRequest request, string path)
         {
@@ -38,12 +39,12 @@ namespace FileUpload
                     {
                         if (i < n)
                         {
-                            stream.Read(buffer, 0, bufferSize);
+                            ReadBlock(stream, buffer);
                             index += bufferSize;
                         }
                         else {
                             buffer = new byte[(int)stream.Length - index];
-                            stream.Read(buffer, 0, buffer.Length); 
+                            ReadBlock(stream, buffer); 
                         }
                          
                         int from = 0; 
@@ -91,6 +92,13 @@ namespace FileUpload
                 }
             }
             File.Move(completeFilePath, completeFilePath.Replace(tempFileName, filename));
+        }
+
+        private static void ReadBlock(Stream stream, byte[] buffer)
+        {
+            int read = 0, count;
+            while (read < buffer.Length && (count = stream.Read(buffer, read, buffer.Length - read)) > 0)
+                read += count;
         }
 
         public static int CheckProgress(Guid id)
