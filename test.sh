@@ -41,14 +41,17 @@ form() {
 	grep -q 'method="post"' $files/form && grep -q 'enctype="multipart/form-data"' $files/form && grep -q "action=\"/Home/SaveFile?id=$id\"" $files/form
 }
 
+# 196411 bytes make the second body exactly three 65536-byte blocks, and curl's body four bytes more
 large_file_with_both_boundaries() {
-	head -c 200000 /dev/urandom > $files/large.bin
-	post large.bin $(guid) || return 1
-	boundary=----WebKitFormBoundary0123456789abcdef id=$(guid)
-	{ printf -- "--$boundary\r\nContent-Disposition: form-data; name=\"file\"; filename=\"large.bin\"\r\nContent-Type: application/octet-stream\r\n\r\n"
-		cat $files/large.bin; printf -- "\r\n--$boundary--\r\n"; } > $files/body
-	curl -s -o /dev/null --data-binary @$files/body -H "Content-Type: multipart/form-data; boundary=$boundary" "$url/Home/SaveFile?id=$id"
-	saved large.bin $id
+	for size in 200000 196411; do
+		head -c $size /dev/urandom > $files/large.bin
+		post large.bin $(guid) || return 1
+		boundary=----WebKitFormBoundary0123456789abcdef id=$(guid)
+		{ printf -- "--$boundary\r\nContent-Disposition: form-data; name=\"file\"; filename=\"large.bin\"\r\nContent-Type: application/octet-stream\r\n\r\n"
+			cat $files/large.bin; printf -- "\r\n--$boundary--\r\n"; } > $files/body
+		curl -s -o /dev/null --data-binary @$files/body -H "Content-Type: multipart/form-data; boundary=$boundary" "$url/Home/SaveFile?id=$id"
+		saved large.bin $id || return 1
+	done
 }
 
 passed=0 failed=0

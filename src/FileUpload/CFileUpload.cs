@@ -79,8 +79,9 @@ namespace FileUpload
                             }
                         }
 
-                        if ((int)stream.Length - buffer.Length - i * bufferSize <= 49)
-                            to -= closingBoundaryLength;
+                        int rest = (int)stream.Length - buffer.Length - i * bufferSize;
+                        if (rest < closingBoundaryLength)
+                            to -= Math.Min(closingBoundaryLength - rest, buffer.Length);
 
                         fs.Write(buffer, from, to);
 
