@@ -62,7 +62,7 @@ namespace FileUpload
                                 else if (prima && buffer[j] == 10)
                                 {
                                     contNewLinesHeader++;
-                                    if (contNewLinesHeader == 4)
+                                    if (contNewLinesHeader == 2)
                                     {
                                         from = j + 1;
                                         byte[] headerBuffer = new byte[from];
@@ -75,6 +75,7 @@ namespace FileUpload
                                     
                                 } else {
                                     prima = false;
+                                    contNewLinesHeader = 0;
                                 }
                             }
                         }
