@@ -31,8 +31,8 @@ namespace FileUpload
                 using (FileStream fs = new FileStream(completeFilePath, FileMode.OpenOrCreate))
                 {
                     long contentLength = Int64.Parse(request.Headers["Content-Length"]);
-                    int n = (int)(contentLength / 65536);
                     int bufferSize = 65536;
+                    int n = (int)(contentLength / bufferSize);
                     byte[] buffer = new byte[bufferSize];
                     int index = 0; 
                     for (int i = 0; i <= n; i++)
