@@ -86,7 +86,7 @@ namespace FileUpload
 
                         fs.Write(buffer, from, to);
 
-                        requests[reqGuid] = (int)((float)((i + 1) * ((float)contentLength / (n + 1)) / contentLength) * 100f);
+                        requests[reqGuid] = (int)((i + 1) * ((float)contentLength / (n + 1)) / contentLength * 100f);
                     }
                     int startFilename = headerContent.IndexOf("filename=\"") + "filename=\"".Length;
                     int endFilename = headerContent.Substring(startFilename).IndexOf("\"");
