@@ -65,9 +65,7 @@ namespace FileUpload
                                     if (contNewLinesHeader == 2)
                                     {
                                         from = j + 1;
-                                        byte[] headerBuffer = new byte[from];
-                                        Array.Copy(buffer, headerBuffer, from);
-                                        headerContent = Encoding.ASCII.GetString(headerBuffer);
+                                        headerContent = Encoding.ASCII.GetString(buffer, 0, from);
                                         to = buffer.Length - from;
                                         break;
                                     } 
